@@ -1,0 +1,15 @@
+using System.CommandLine;
+
+namespace Ozeki
+{
+    internal class Program
+    {
+        static void Main(string[] args)
+        {
+            // All argument parsing and command handling belong to this root command.
+            var cmd = HFDownloadRootCommand.Create();
+
+            cmd.Invoke(args);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ozeki;
+
+/// <summary>
+/// The result of checking a downloaded file against its checksum.
+/// </summary>
+internal enum OzHfChecksumState
+{
+    VALID, INVALID, NO_CHECKSUM
+}
