@@ -138,8 +138,8 @@ internal class DownloadUI : IOzHfProgressReport
                 
                 ConsoleColor color = lastEvents[index].EventType switch
                 {
-                    OzHfDownloadEventType.Error => ConsoleColor.Red,
-                    OzHfDownloadEventType.Success => ConsoleColor.Green,
+                    OzHfDownloadEventType.ERROR => ConsoleColor.Red,
+                    OzHfDownloadEventType.SUCCESS => ConsoleColor.Green,
                     _ => ConsoleColor.White
                 };
 
@@ -178,14 +178,14 @@ internal class DownloadUI : IOzHfProgressReport
     }
 
     /// <summary>
-    /// A FINISHED update removes the file's bar. An update with no Estimation is dropped, so a file
+    /// An OK update removes the file's bar. An update with no Estimation is dropped, so a file
     /// shows no bar until an estimate exists.
     /// </summary>
     public void HandleProgress(OzHfDownloadProgress value)
     {
         lock (_progressLock)
         {
-            if (value.Status == OzHfDownloadProgressStatus.FINISHED)
+            if (value.Status == OzHfDownloadProgressStatus.OK)
             {
                 _progressDict.Remove(value.Filename);
                 return;

@@ -43,7 +43,7 @@ public static class OzHfDownloader
             return false;
         }
         
-        string queryRepoUrl = $"https://huggingface.co/api/models/{parser.Id}";
+        string queryRepoUrl = $"{OzHfNetworkOperation.HubUrl}api/models/{parser.Id}";
         
         if (!OzHfNetworkOperation.GetHuggingFaceRepo(queryRepoUrl, out OzHfHuggingFaceRepository repository, out error, downloadParams.AccessToken))
         {

@@ -22,7 +22,7 @@ namespace Ozeki
     }
     internal class OzHfHuggingFaceRepository
     {
-        private const string BaseUrl = "https://huggingface.co/";
+        private static readonly string BaseUrl = OzHfNetworkOperation.HubUrl;
         private string _id;
         private IEnumerable<string> _filesToDownload;
         /// <summary>

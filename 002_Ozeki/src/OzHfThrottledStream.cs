@@ -1,0 +1,70 @@
+using System.Diagnostics;
+
+namespace Ozeki;
+
+/// <summary>
+/// A read-through stream that holds its read rate to MaxBitsPerSecond. Despite the name the value
+/// is in bytes per second, as -s gives it; 0 means no limit.
+/// </summary>
+internal class OzHfThrottledStream : Stream
+{
+    private readonly Stream _stream;
+    private readonly Stopwatch _window = new();
+    private long _windowBytes;
+    private long _windowLimit;
+
+    public long MaxBitsPerSecond { get; set; }
+
+    public OzHfThrottledStream(Stream stream)
+    {
+        _stream = stream;
+    }
+
+    public override int Read(byte[] buffer, int offset, int count)
+    {
+        long limit = MaxBitsPerSecond;
+        if (limit <= 0)
+        {
+            return _stream.Read(buffer, offset, count);
+        }
+        // Reads are cut to a tenth of a second's worth, so no single read sleeps for long.
+        int read = _stream.Read(buffer, offset, (int)Math.Min(count, Math.Max(1, limit / 10)));
+        // A new limit starts a new measuring window.
+        if (limit != _windowLimit)
+        {
+            _windowLimit = limit;
+            _windowBytes = 0;
+            _window.Restart();
+        }
+        _windowBytes += read;
+        long wait = _windowBytes * 1000 / limit - _window.ElapsedMilliseconds;
+        if (wait > 0)
+        {
+            Thread.Sleep((int)wait);
+        }
+        return read;
+    }
+
+    public override bool CanRead => _stream.CanRead;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => _stream.Length;
+    public override long Position
+    {
+        get => _stream.Position;
+        set => throw new NotSupportedException();
+    }
+    public override void Flush() => _stream.Flush();
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _stream.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+}
