@@ -237,7 +237,7 @@ internal class DownloadUI : IOzHfProgressReport
         
         bool containsParts = parts is not null && parts.Any();
 
-        Console.WriteLine("Do you wish to proceed: [Y]es/[N]o/[S]elect files" + (containsParts ? "/[P]arts}" : "") + "?");
+        Console.WriteLine("Do you wish to proceed: [Y]es/[N]o/[S]elect files" + (containsParts ? "/[P]arts" : "") + "?");
 
         string? answer = Console.ReadLine()?.ToLower();
 

@@ -90,7 +90,7 @@ namespace Ozeki
         /// <summary>
         /// With 25 options and a window of 10, maxPage is 2 and lastPageCount is 5.
         /// </summary>
-        int maxPage => (int)Math.Floor((double)_options.Count / _windowHeight);
+        int maxPage => (_options.Count - 1) / _windowHeight;
         int lastPageCount => _options.Count - _windowHeight * maxPage;
 
         public IEnumerable<string> Select()
@@ -132,8 +132,8 @@ namespace Ozeki
             {
                 existingFileSize = new FileInfo(outputFile).Length;
             }
-            // The check adds the option's full size to the current total, whatever its state.
-            if ((_avalaibleSpace - (_options[index].Manifest.Size + _selectedSpace)) < 0)
+            // Only selecting is checked: the option's full size is added to the current total.
+            if (!_options[index].Selected && (_avalaibleSpace - (_options[index].Manifest.Size + _selectedSpace)) < 0)
             {
                 renderLine(_currentSelection, "Not enough space remaining to select.");
                 return;
@@ -209,7 +209,7 @@ namespace Ozeki
         private void renderHead()
         {
             Console.SetCursorPosition(0, 0);
-            Console.WriteLine($"Page: {_options.Count / _windowHeight + 1}/{_currentPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
+            Console.WriteLine($"Page: {maxPage + 1}/{_currentPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
         }
 
         private void renderStats()

@@ -25,7 +25,8 @@ namespace Ozeki
         {
             int sleepTime = 5; // seconds
             int it = 0;
-            while (!OzHfNetworkOperation.IsHuggingFaceReachable() && it < _maxRetry)
+            bool reached;
+            while (!(reached = OzHfNetworkOperation.IsHuggingFaceReachable()) && it < _maxRetry)
             {
                 _report.HandleEvent(OzHfDownloadEvent.Error($"Huggingface.co can't be reached. Waiting for: {sleepTime} seconds till retry"));
                 Thread.Sleep(sleepTime * 1000);
@@ -34,9 +35,8 @@ namespace Ozeki
                 it++;
 
             }
-            // The test fails only when every retry was used. If the host becomes reachable during
-            // the last wait, the last check is skipped, so the test still fails.
-            _testSuccessful = it < _maxRetry;
+            // The host is checked once more after the last wait, so a host back by then passes.
+            _testSuccessful = reached;
             _testingInProgress = false;
         }
         public void TestConnection()

@@ -44,8 +44,8 @@ namespace Ozeki
         /// <returns>String in HH:MM:SS format</returns>
         public string ETAToString()
         {
-            // Only the Hours component is shown, so ETAs of a day or more lose their days.
-            return $"{ETA.Hours:D2}:{ETA.Minutes:D2}:{ETA.Seconds:D2}";
+            // Total hours, so an ETA of a day or more keeps its days.
+            return $"{(int)ETA.TotalHours:D2}:{ETA.Minutes:D2}:{ETA.Seconds:D2}";
         }
 
 

@@ -71,9 +71,8 @@ namespace Ozeki
             _currentBytes += bytesRead;
             TimeSpan elapsedTime = currentTime - _startTime;
             TimeSpan elapsedTimeForEta = currentTime - _etaStartTime;
-            // A _totalSize of zero throws DivideByZeroException here, because the division uses
-            // decimal.
-            decimal progressPercentage = (decimal)_currentBytes / _totalSize * 100;
+            // An empty stream is complete.
+            decimal progressPercentage = _totalSize == 0 ? 100 : (decimal)_currentBytes / _totalSize * 100;
             // The speed sample covers bytes read since the last sample, divided by the time
             // passed. It is taken only after 100 ms, to avoid noisy short intervals.
             if (elapsedTime.TotalMilliseconds > 100)

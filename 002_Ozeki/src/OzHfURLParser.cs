@@ -23,8 +23,9 @@ namespace Ozeki
             _repo = true;
             _id = "";
             _filepath = "";
-            // Try parse the URL
-            if (Uri.TryCreate(rawUrl, UriKind.Absolute, out Uri? url))
+            // Try parse the URL. A path such as "/org/repo/file" parses as a file: URI on Unix and
+            // is an ID.
+            if (Uri.TryCreate(rawUrl, UriKind.Absolute, out Uri? url) && !url.IsFile)
             {
                 // Only https links on huggingface.co are accepted. Other hosts leave IsValid
                 // false.
