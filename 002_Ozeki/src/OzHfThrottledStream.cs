@@ -6,18 +6,16 @@ namespace Ozeki;
 /// A read-through stream that holds its read rate to MaxBitsPerSecond. Despite the name the value
 /// is in bytes per second, as -s gives it; 0 means no limit.
 /// </summary>
-internal class OzHfThrottledStream : Stream
+internal class OzHfThrottledStream : OzHfReadThroughStream
 {
-    private readonly Stream _stream;
     private readonly Stopwatch _window = new();
     private long _windowBytes;
     private long _windowLimit;
 
     public long MaxBitsPerSecond { get; set; }
 
-    public OzHfThrottledStream(Stream stream)
+    public OzHfThrottledStream(Stream stream) : base(stream)
     {
-        _stream = stream;
     }
 
     public override int Read(byte[] buffer, int offset, int count)
@@ -43,28 +41,5 @@ internal class OzHfThrottledStream : Stream
             Thread.Sleep((int)wait);
         }
         return read;
-    }
-
-    public override bool CanRead => _stream.CanRead;
-    public override bool CanSeek => false;
-    public override bool CanWrite => false;
-    public override long Length => _stream.Length;
-    public override long Position
-    {
-        get => _stream.Position;
-        set => throw new NotSupportedException();
-    }
-    public override void Flush() => _stream.Flush();
-    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-    public override void SetLength(long value) => throw new NotSupportedException();
-    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing)
-        {
-            _stream.Dispose();
-        }
-        base.Dispose(disposing);
     }
 }
