@@ -90,7 +90,7 @@ public class EngineTests(HubFixture hub)
         string output = HubFixture.NewFolder();
         string model = Path.Combine(output, "org/repo/model.safetensors");
         Directory.CreateDirectory(Path.GetDirectoryName(model)!);
-        File.WriteAllBytes(model, HubFixture.bytes(300_000, 9));
+        File.WriteAllBytes(model, HubFixture.RandomBytes(300_000, 9));
 
         var events = download("org/repo/model.safetensors", output).Events;
 

@@ -20,10 +20,10 @@ public sealed class HubFixture : IDisposable
     {
         write("org/repo/config.json", "{\"a\":1}"u8.ToArray());
         write("org/repo/empty.txt", []);
-        write("org/repo/model.safetensors", bytes(300_000, 1));
+        write("org/repo/model.safetensors", RandomBytes(300_000, 1));
         write("org/repo/sub/readme.md", "hello"u8.ToArray());
-        write("org/shard/model-00001-of-00002.safetensors", bytes(50_000, 2));
-        write("org/shard/model-00002-of-00002.safetensors", bytes(50_000, 3));
+        write("org/shard/model-00001-of-00002.safetensors", RandomBytes(50_000, 2));
+        write("org/shard/model-00002-of-00002.safetensors", RandomBytes(50_000, 3));
         write("org/shard/other.txt", "x"u8.ToArray());
         write("org/huge/small.txt", "small"u8.ToArray());
         // Sparse: the hub reports 8 TB, more than any disk here has free, and nothing reads it.
@@ -37,7 +37,7 @@ public sealed class HubFixture : IDisposable
         Environment.SetEnvironmentVariable("HF_ENDPOINT", Endpoint);
     }
 
-    public static byte[] bytes(int count, int seed)
+    public static byte[] RandomBytes(int count, int seed)
     {
         var data = new byte[count];
         new Random(seed).NextBytes(data);

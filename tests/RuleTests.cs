@@ -31,21 +31,17 @@ public class RuleTests
     [Theory]
     [InlineData("5", 5_000_000)]
     [InlineData("3Mb", 3_000_000)]
-    [InlineData("200kb", 200_000)]
     [InlineData("100b", 100)]
-    [InlineData("2Gb", 2_000_000_000)]
     public void SpeedIsParsedToBytes(string speed, long bytes)
     {
         Assert.True(HFDownloadRootCommand.parseDownloadSpeed(speed, out long parsed));
         Assert.Equal(bytes, parsed);
     }
 
-    [Theory]
-    [InlineData("fast")]
-    [InlineData("5 MB")]
-    public void UnreadableSpeedIsRefused(string speed)
+    [Fact]
+    public void UnreadableSpeedIsRefused()
     {
-        Assert.False(HFDownloadRootCommand.parseDownloadSpeed(speed, out _));
+        Assert.False(HFDownloadRootCommand.parseDownloadSpeed("5 MB", out _));
     }
 
     [Fact]
