@@ -6,9 +6,6 @@ namespace Ozeki.Tests;
 [Collection("hub")]
 public class CommandLineTests(HubFixture hub)
 {
-    private static void assertSame(string expected, string actual) =>
-        Assert.Equal(File.ReadAllBytes(expected), File.ReadAllBytes(actual));
-
     [Fact]
     public void HelpIsPrintedWithoutUrlAndForQuestionMark()
     {
@@ -43,10 +40,7 @@ public class CommandLineTests(HubFixture hub)
         var result = hub.Run("y\n", "https://huggingface.co/org/repo/tree/main", "-o", output);
         Assert.Contains("Number of files to download: 4, Total space required:", result.Output);
         Assert.Contains("HFDownloader ran successfully.", result.Output);
-        foreach (var file in new[] { "config.json", "empty.txt", "model.safetensors", "sub/readme.md" })
-        {
-            assertSame(hub.HubFile("org/repo/" + file), Path.Combine(output, "org/repo", file));
-        }
+        hub.AssertWholeRepository(output);
     }
 
     [Fact]
@@ -68,8 +62,7 @@ public class CommandLineTests(HubFixture hub)
     {
         string output = HubFixture.NewFolder();
         Assert.Contains("HFDownloader ran successfully.", hub.Run("y\n", url, "-o", output).Output);
-        Assert.Equal([file], Directory.GetFiles(Path.Combine(output, "org/repo"), "*", SearchOption.AllDirectories)
-            .Select(x => Path.GetRelativePath(Path.Combine(output, "org/repo"), x)));
+        Assert.Equal([file], HubFixture.Downloaded(output, "org/repo"));
     }
 
     [Fact]
@@ -85,8 +78,7 @@ public class CommandLineTests(HubFixture hub)
         var result = hub.Run("p\n", "org/shard/model-00001-of-00002.safetensors", "-o", output);
         Assert.Contains("[P]arts?", result.Output);
         Assert.Contains("HFDownloader ran successfully.", result.Output);
-        Assert.Equal(["model-00001-of-00002.safetensors", "model-00002-of-00002.safetensors"],
-            Directory.GetFiles(Path.Combine(output, "org/shard")).Select(Path.GetFileName).Order());
+        Assert.Equal(["model-00001-of-00002.safetensors", "model-00002-of-00002.safetensors"], HubFixture.Downloaded(output, "org/shard"));
     }
 
     [Fact]

@@ -48,20 +48,12 @@ public class EngineTests(HubFixture hub)
         return recorder;
     }
 
-    private void assertRepository(string output)
-    {
-        foreach (var file in new[] { "config.json", "empty.txt", "model.safetensors", "sub/readme.md" })
-        {
-            Assert.Equal(File.ReadAllBytes(hub.HubFile("org/repo/" + file)), File.ReadAllBytes(Path.Combine(output, "org/repo", file)));
-        }
-    }
-
     [Fact]
     public void LibraryCallWithoutReporterDownloads()
     {
         string output = HubFixture.NewFolder();
         Assert.True(OzHfDownloader.Download(new OzHfDownloadParams("org/repo", outputLocation: output), out string error), error);
-        assertRepository(output);
+        hub.AssertWholeRepository(output);
     }
 
     [Fact]
@@ -81,7 +73,7 @@ public class EngineTests(HubFixture hub)
         // A resume without a Range request would append the whole file and be thrown away.
         Assert.DoesNotContain("Download failed, restarting: model.safetensors", events);
         Assert.DoesNotContain("File already downloaded: sub/readme.md", events);
-        assertRepository(output);
+        hub.AssertWholeRepository(output);
     }
 
     [Fact]
@@ -106,7 +98,7 @@ public class EngineTests(HubFixture hub)
         var events = download("org/repo", output, force: true).Events;
         Assert.DoesNotContain(events, x => x.StartsWith("File already downloaded"));
         Assert.Equal(4, events.Count(x => x.EndsWith(" finished.")));
-        assertRepository(output);
+        hub.AssertWholeRepository(output);
     }
 
     [Fact]

@@ -53,6 +53,24 @@ public sealed class HubFixture : IDisposable
 
     public string HubFile(string path) => Path.Combine(Root, path);
 
+    /// <summary>
+    /// The files downloaded into output for a repository, relative to it, in order.
+    /// </summary>
+    public static IEnumerable<string> Downloaded(string output, string repo) =>
+        Directory.GetFiles(Path.Combine(output, repo), "*", SearchOption.AllDirectories)
+            .Select(x => Path.GetRelativePath(Path.Combine(output, repo), x)).Order();
+
+    /// <summary>
+    /// Every file of org/repo was downloaded into output byte for byte.
+    /// </summary>
+    public void AssertWholeRepository(string output)
+    {
+        foreach (var file in new[] { "config.json", "empty.txt", "model.safetensors", "sub/readme.md" })
+        {
+            Assert.Equal(File.ReadAllBytes(HubFile("org/repo/" + file)), File.ReadAllBytes(Path.Combine(output, "org/repo", file)));
+        }
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -89,8 +89,7 @@ public class TerminalTests(HubFixture hub)
             terminal.Type(Down, " ", Down, " ", Up, " ", "\r");
             terminal.WaitFor("HFDownloader ran successfully.");
         }
-        Assert.Equal(["config.json", "empty.txt", "sub/readme.md"], Directory.GetFiles(Path.Combine(output, "org/repo"), "*", SearchOption.AllDirectories)
-            .Select(x => Path.GetRelativePath(Path.Combine(output, "org/repo"), x)).Order());
+        Assert.Equal(["config.json", "empty.txt", "sub/readme.md"], HubFixture.Downloaded(output, "org/repo"));
     }
 
     [Fact]
@@ -107,7 +106,7 @@ public class TerminalTests(HubFixture hub)
             terminal.Type("\r");
             terminal.WaitFor("HFDownloader ran successfully.");
         }
-        Assert.Equal(["small.txt"], Directory.GetFiles(Path.Combine(output, "org/huge")).Select(Path.GetFileName));
+        Assert.Equal(["small.txt"], HubFixture.Downloaded(output, "org/huge"));
     }
 
     [Fact]
