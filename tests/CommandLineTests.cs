@@ -81,12 +81,21 @@ public class CommandLineTests(HubFixture hub)
         Assert.Equal(["model-00001-of-00002.safetensors", "model-00002-of-00002.safetensors"], HubFixture.Downloaded(output, "org/shard"));
     }
 
+    /// <summary>
+    /// A file of the right size but the wrong content is on disk, so the gated repository's
+    /// hash must be read with the token for it to be downloaded again.
+    /// </summary>
     [Fact]
-    public void TokenIsCheckedWithTheHub()
+    public void TokenIsCheckedWithTheHubAndOpensAGatedRepository()
     {
         string output = HubFixture.NewFolder();
-        Assert.Contains("Invalid access token", hub.Run("y\n", "org/repo/config.json", "-t", "wrong", "-o", output).Output);
-        Assert.Contains("HFDownloader ran successfully.", hub.Run("y\n", "org/repo/config.json", "-t", HubFixture.Token, "-o", output).Output);
+        string model = Path.Combine(output, "org/gated/model.safetensors");
+        Directory.CreateDirectory(Path.GetDirectoryName(model)!);
+        File.WriteAllBytes(model, HubFixture.RandomBytes(100_000, 9));
+        Assert.Contains("Invalid access token", hub.Run("y\n", "org/gated", "-t", "wrong", "-o", output).Output);
+        Assert.Contains("Repository not found or access denied: org/gated (401)", hub.Run("y\n", "org/gated", "-o", output).Output);
+        Assert.Contains("HFDownloader ran successfully.", hub.Run("y\n", "org/gated", "-t", HubFixture.Token, "-o", output).Output);
+        Assert.Equal(File.ReadAllBytes(hub.HubFile("org/gated/model.safetensors")), File.ReadAllBytes(model));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ public class EngineTests(HubFixture hub)
         public ConcurrentQueue<string> Events { get; } = new();
         private readonly HashSet<string> _active = new();
         public int MostActive { get; private set; }
+        public Action? Accepting { get; init; }
 
         public void HandleEvent(OzHfDownloadEvent downloadEvent) => Events.Enqueue(downloadEvent.Message);
 
@@ -36,6 +37,7 @@ public class EngineTests(HubFixture hub)
         public bool AcceptDownloadDetails(OzHfDownloadDetails downloadDetails, out IEnumerable<OzHfDownloadManifest> filteredManifests)
         {
             filteredManifests = downloadDetails.SelectedManifests;
+            Accepting?.Invoke();
             return true;
         }
     }
@@ -54,6 +56,39 @@ public class EngineTests(HubFixture hub)
         string output = HubFixture.NewFolder();
         Assert.True(OzHfDownloader.Download(new OzHfDownloadParams("org/repo", outputLocation: output), out string error), error);
         hub.AssertWholeRepository(output);
+    }
+
+    /// <summary>
+    /// The hub refuses connections from the moment the files start and, when it comes back, is
+    /// back two seconds later, before the check that follows the first 5 s wait.
+    /// </summary>
+    [Theory]
+    [InlineData(true, "")]
+    [InlineData(false, "HFDownloader interrupted: Huggingface.co unreachable. Please check your internet connection.")]
+    public void HubDownWhenTheFilesStartIsWaitedForOnce(bool comesBack, string error)
+    {
+        string output = HubFixture.NewFolder();
+        var dropped = new ManualResetEventSlim();
+        var recorder = new Recorder { Accepting = () => { hub.Proxy.Drop(); dropped.Set(); } };
+        var run = Task.Run(() => OzHfDownloader.Download(new OzHfDownloadParams("org/repo", outputLocation: output, numberOfTries: 1), out string message, recorder) ? "" : message);
+        Assert.True(dropped.Wait(10_000));
+        if (comesBack)
+        {
+            Thread.Sleep(2000);
+            hub.Proxy.Up();
+        }
+        bool ended = run.Wait(15_000);
+        if (!comesBack)
+        {
+            hub.Proxy.Up();
+        }
+        Assert.True(ended);
+        Assert.Equal(error, run.Result);
+        Assert.Contains("Testing connection", recorder.Events);
+        if (comesBack)
+        {
+            hub.AssertWholeRepository(output);
+        }
     }
 
     [Fact]

@@ -7,13 +7,15 @@ namespace Ozeki.Tests;
 
 /// <summary>
 /// Makes a folder of repositories in a temp folder, serves it with the hub stand-in on a loopback
-/// port, and points HF_ENDPOINT at it, for the program's processes and for this one.
+/// port, and points HF_ENDPOINT at it: directly for the program's processes, through a proxy that
+/// a test can drop for this one. org/gated is gated by the token.
 /// </summary>
 public sealed class HubFixture : IDisposable
 {
     public const string Token = "secret";
     public string Root { get; } = Directory.CreateTempSubdirectory("hub").FullName;
     public string Endpoint { get; }
+    public DroppingProxy Proxy { get; }
     private readonly Process _hub;
 
     public HubFixture()
@@ -26,6 +28,7 @@ public sealed class HubFixture : IDisposable
         write("org/shard/model-00002-of-00002.safetensors", RandomBytes(50_000, 3));
         write("org/shard/other.txt", "x"u8.ToArray());
         write("org/huge/small.txt", "small"u8.ToArray());
+        write("org/gated/model.safetensors", RandomBytes(100_000, 4));
         // Sparse: the hub reports 8 TB, more than any disk here has free, and nothing reads it.
         using (var huge = File.Create(Path.Combine(Root, "org/huge/huge.bin")))
         {
@@ -34,7 +37,8 @@ public sealed class HubFixture : IDisposable
         int port = FreePort();
         Endpoint = $"http://127.0.0.1:{port}/";
         _hub = StartHub(port);
-        Environment.SetEnvironmentVariable("HF_ENDPOINT", Endpoint);
+        Proxy = new DroppingProxy(port);
+        Environment.SetEnvironmentVariable("HF_ENDPOINT", $"http://127.0.0.1:{Proxy.Port}/");
     }
 
     public static byte[] RandomBytes(int count, int seed)
@@ -87,7 +91,7 @@ public sealed class HubFixture : IDisposable
     {
         var hub = Process.Start(new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "HubStub.dll"), "--root", Root, "--token", Token, "--urls", $"http://127.0.0.1:{port}" },
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "HubStub.dll"), "--root", Root, "--token", Token, "--gated", "org/gated", "--urls", $"http://127.0.0.1:{port}" },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         })!;

@@ -99,6 +99,10 @@ namespace Ozeki
                 long originalLFSFileSize = originalLFSFileInfo.Length;
                 OzHfHTTPClient sHttpClient = OzHfHTTPClient.Get();
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, checksumpath);
+                if (_accessKey != null)
+                {
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessKey);
+                }
                 HttpResponseMessage response = sHttpClient.Send(request);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
@@ -255,7 +259,7 @@ namespace Ozeki
             {
                 return OzHfDownloadStatus.FAILED;
             }
-            long HTTPSize = OzHfNetworkOperation.GetContentLength(manifest.DownloadUrl);
+            long HTTPSize = OzHfNetworkOperation.GetContentLength(manifest.DownloadUrl, _accessKey);
             long FSSize = fileInfo.Length;
             if (FSSize < HTTPSize)
             {
@@ -307,9 +311,9 @@ namespace Ozeki
             catch (Exception ex)
             {
                 _progressManager.HandleEvent(OzHfDownloadEvent.Error(ex.Message));
-                // Request errors return without throwing, so the caller's CheckDownload decides
-                // whether to retry.
-                return;
+                // Request errors are rethrown, so HandleDownload's catch tests the connection
+                // before the caller's CheckDownload decides whether to retry.
+                throw;
 
             }
             if (!response.IsSuccessStatusCode)

@@ -1,6 +1,6 @@
 // Stand-in for the Hugging Face hub: serves a folder laid out <root>/<owner>/<name>/<files> as
 // the hub's repositories, with only the requests HFDownload makes, everything computed from the
-// files. Start: dotnet run --project stubs/HubStub -- --root DIR [--token T] --urls http://127.0.0.1:PORT
+// files. Start: dotnet run --project stubs/HubStub -- --root DIR [--token T] [--gated OWNER/NAME] --urls http://127.0.0.1:PORT
 using System.Security.Cryptography;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -8,9 +8,22 @@ builder.Logging.ClearProviders();
 var app = builder.Build();
 string root = Path.GetFullPath(app.Configuration["root"] ?? ".");
 string? token = app.Configuration["token"];
+string? gated = app.Configuration["gated"];
 string[] lfsExtensions = { ".safetensors", ".bin", ".gguf" };
 
 string repoFolder(string owner, string name) => Path.Combine(root, owner, name);
+
+// The gated repository's listing, files and pointers answer 401 without the start token.
+app.Use(async (context, next) =>
+{
+    string path = context.Request.Path.Value ?? "";
+    if (gated != null && (path == "/api/models/" + gated || path.StartsWith("/" + gated + "/")) && context.Request.Headers.Authorization != "Bearer " + token)
+    {
+        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        return;
+    }
+    await next();
+});
 
 app.MapGet("/", () => Results.Ok());
 
