@@ -127,8 +127,13 @@ public class CommandLineTests(HubFixture hub)
     {
         var proxy = new DroppingProxy(new Uri(hub.Endpoint).Port);
         string output = HubFixture.NewFolder();
+        string model = Path.Combine(output, "org/repo/model.safetensors");
         var run = Task.Run(() => HubFixture.RunAt($"http://127.0.0.1:{proxy.Port}/", "y\n", "org/repo/model.safetensors", "-s", "50Kb", "-r", "1", "-o", output));
-        Thread.Sleep(1500);
+        for (int i = 0; i < 200 && !File.Exists(model); i++)
+        {
+            Thread.Sleep(50);
+        }
+        Thread.Sleep(1000);
         proxy.Drop();
         if (comesBack)
         {
@@ -139,7 +144,7 @@ public class CommandLineTests(HubFixture hub)
         proxy.Drop();
         if (comesBack)
         {
-            Assert.Equal(File.ReadAllBytes(hub.HubFile("org/repo/model.safetensors")), File.ReadAllBytes(Path.Combine(output, "org/repo/model.safetensors")));
+            Assert.Equal(File.ReadAllBytes(hub.HubFile("org/repo/model.safetensors")), File.ReadAllBytes(model));
         }
     }
 }
