@@ -97,13 +97,7 @@ namespace Ozeki
             {
                 FileInfo originalLFSFileInfo = new FileInfo(manifest.OutputPath);
                 long originalLFSFileSize = originalLFSFileInfo.Length;
-                OzHfHTTPClient sHttpClient = OzHfHTTPClient.Get();
-                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, checksumpath);
-                if (_accessKey != null)
-                {
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessKey);
-                }
-                HttpResponseMessage response = sHttpClient.Send(request);
+                HttpResponseMessage response = OzHfNetworkOperation.Send(HttpMethod.Get, checksumpath, _accessKey);
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     return OzHfChecksumState.NO_CHECKSUM;

@@ -14,7 +14,7 @@ internal static class OzHfNetworkOperation
     /// </summary>
     internal static readonly string HubUrl = (Environment.GetEnvironmentVariable("HF_ENDPOINT") is { Length: > 0 } endpoint ? endpoint : "https://huggingface.co").TrimEnd('/') + "/";
 
-    private static HttpResponseMessage send(HttpMethod method, string url, string? accessToken)
+    internal static HttpResponseMessage Send(HttpMethod method, string url, string? accessToken)
     {
         HttpRequestMessage request = new HttpRequestMessage(method, url);
         if (accessToken != null)
@@ -28,7 +28,7 @@ internal static class OzHfNetworkOperation
     {
         try
         {
-            using var response = send(HttpMethod.Get, HubUrl, null);
+            using var response = Send(HttpMethod.Get, HubUrl, null);
             return response.IsSuccessStatusCode;
         }
         catch (Exception)
@@ -44,7 +44,7 @@ internal static class OzHfNetworkOperation
     {
         try
         {
-            using var response = send(HttpMethod.Head, url, accessToken);
+            using var response = Send(HttpMethod.Head, url, accessToken);
             if (!response.IsSuccessStatusCode)
             {
                 return -1;
@@ -63,7 +63,7 @@ internal static class OzHfNetworkOperation
         string id = url.Split("api/models/")[^1];
         try
         {
-            using var response = send(HttpMethod.Get, url, accessToken);
+            using var response = Send(HttpMethod.Get, url, accessToken);
             if (!response.IsSuccessStatusCode)
             {
                 error = $"Repository not found or access denied: {id} ({(int)response.StatusCode})";
@@ -90,7 +90,7 @@ internal static class OzHfNetworkOperation
     {
         try
         {
-            using var response = send(HttpMethod.Get, HubUrl + "api/whoami-v2", accessToken);
+            using var response = Send(HttpMethod.Get, HubUrl + "api/whoami-v2", accessToken);
             if (!response.IsSuccessStatusCode)
             {
                 error = "Invalid access token: the hub refused it.";
