@@ -89,9 +89,7 @@ public class CommandLineTests(HubFixture hub)
     public void TokenIsCheckedWithTheHubAndOpensAGatedRepository()
     {
         string output = HubFixture.NewFolder();
-        string model = Path.Combine(output, "org/gated/model.safetensors");
-        Directory.CreateDirectory(Path.GetDirectoryName(model)!);
-        File.WriteAllBytes(model, HubFixture.RandomBytes(100_000, 9));
+        string model = HubFixture.WrongFile(output, "org/gated/model.safetensors", 100_000);
         Assert.Contains("Invalid access token", hub.Run("y\n", "org/gated", "-t", "wrong", "-o", output).Output);
         Assert.Contains("Repository not found or access denied: org/gated (401)", hub.Run("y\n", "org/gated", "-o", output).Output);
         Assert.Contains("HFDownloader ran successfully.", hub.Run("y\n", "org/gated", "-t", HubFixture.Token, "-o", output).Output);

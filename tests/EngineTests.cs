@@ -115,9 +115,7 @@ public class EngineTests(HubFixture hub)
     public void WrongHashIsDownloadedAgain()
     {
         string output = HubFixture.NewFolder();
-        string model = Path.Combine(output, "org/repo/model.safetensors");
-        Directory.CreateDirectory(Path.GetDirectoryName(model)!);
-        File.WriteAllBytes(model, HubFixture.RandomBytes(300_000, 9));
+        string model = HubFixture.WrongFile(output, "org/repo/model.safetensors", 300_000);
 
         var events = download("org/repo/model.safetensors", output).Events;
 

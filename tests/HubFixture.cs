@@ -58,6 +58,17 @@ public sealed class HubFixture : IDisposable
     public string HubFile(string path) => Path.Combine(Root, path);
 
     /// <summary>
+    /// Puts a file of the given size and random content at path under output, and returns its path.
+    /// </summary>
+    public static string WrongFile(string output, string path, int size)
+    {
+        string file = Path.Combine(output, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, RandomBytes(size, 9));
+        return file;
+    }
+
+    /// <summary>
     /// The files downloaded into output for a repository, relative to it, in order.
     /// </summary>
     public static IEnumerable<string> Downloaded(string output, string repo) =>
