@@ -102,13 +102,6 @@ internal class DownloadUI : IOzHfProgressReport
                 return;
             }
 
-            // On the first event seen, this sets _lastEvent, so the check below skips drawing
-            // unless the row count also changed.
-            if (_lastEvent == null)
-            {
-                _lastEvent = _events.Last();
-            }
-
             if (_lastEvent == _events.Last() && !experimental)
             {
                 return;
