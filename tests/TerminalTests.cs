@@ -92,21 +92,32 @@ public class TerminalTests(HubFixture hub)
         Assert.Equal(["config.json", "empty.txt", "sub/readme.md"], HubFixture.Downloaded(output, "org/repo"));
     }
 
-    [Fact]
-    public void SelectionLargerThanFreeSpaceIsRefused()
+    /// <summary>
+    /// The 8 TB file fits once all but 1000 bytes of it are on disk, and is then unselected again.
+    /// </summary>
+    [Theory]
+    [InlineData(false, "Not enough space remaining to select.")]
+    [InlineData(true, "Files selected: 2")]
+    public void SelectionLargerThanFreeSpaceIsRefused(bool mostlyOnDisk, string answer)
     {
         string output = HubFixture.NewFolder();
+        if (mostlyOnDisk)
+        {
+            Directory.CreateDirectory(Path.Combine(output, "org/huge"));
+            using var huge = File.Create(Path.Combine(output, "org/huge/huge.bin"));
+            huge.SetLength((8L << 40) - 1000);
+        }
         using (var terminal = new Terminal(hub.Endpoint, "org/huge/small.txt", "-o", output))
         {
             terminal.WaitFor("[S]elect files?");
             terminal.Type("s\r");
             terminal.WaitFor("Page:");
             terminal.Type(" ");
-            terminal.WaitFor("Not enough space remaining to select.");
-            terminal.Type("\r");
+            terminal.WaitFor(answer);
+            terminal.Type(mostlyOnDisk ? " \r" : "\r");
             terminal.WaitFor("HFDownloader ran successfully.");
         }
-        Assert.Equal(["small.txt"], HubFixture.Downloaded(output, "org/huge"));
+        Assert.Equal(mostlyOnDisk ? ["huge.bin", "small.txt"] : ["small.txt"], HubFixture.Downloaded(output, "org/huge"));
     }
 
     [Fact]

@@ -87,7 +87,7 @@ class FileSelector
     /// </summary>
     private int maxPage
     {
-        get => (int)Math.Floor((double)_options.Count / (double)_windowHeight);
+        get => (_options.Count - 1) / _windowHeight;
     }
 
     /// <summary>
@@ -129,14 +129,19 @@ class FileSelector
     }
 
     /// <summary>
-    /// The space check runs before the toggle, so a selected file that alone would overflow the
-    /// space also cannot be unselected there.
+    /// The space check runs before the toggle and only when selecting, so a selected file can
+    /// always be unselected. An empty list has nothing to select.
     /// </summary>
     private void select()
     {
         var option = calculateAbsoluteIndex(_currentSelection);
         
-        if (_avalaibleSpace - (_options[option].Manifest.Size+_selectedSpace) < 0)
+        if (option >= _options.Count)
+        {
+            return;
+        }
+        
+        if (!_options[option].Selected && _avalaibleSpace - (_options[option].Manifest.Size+_selectedSpace) < 0)
         {
             renderLine(_currentSelection,"Not enough space remaining to select.");
             return;
@@ -161,7 +166,7 @@ class FileSelector
     {
         // On the last page the cursor stops at its final item. On other pages, moving past the
         // bottom row turns to the next page at row 0.
-        if (_currentPage==maxPage && _currentSelection != lastPageCount-1)
+        if (_currentPage==maxPage && _currentSelection < lastPageCount-1)
         {
             _currentSelection++;
             renderLine(_currentSelection-1);
@@ -185,7 +190,7 @@ class FileSelector
     private void renderHead()
     {
         Console.SetCursorPosition(0, 0);
-        Console.WriteLine($"Page: {(_options.Count/_windowHeight)+1}/{_currentPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
+        Console.WriteLine($"Page: {_currentPage + 1}/{maxPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
     }
     
     private void renderStats()

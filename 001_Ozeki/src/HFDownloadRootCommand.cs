@@ -143,7 +143,8 @@ internal class HFDownloadRootCommand : RootCommand
                 return;
             }
 
-            if (uriResult.AbsolutePath == "")
+            // The hub prefix alone gives the path "/". A missing URL is left to print the help.
+            if (url != null && uriResult.AbsolutePath == "/")
             {
                 symbolResult.ErrorMessage = $"Invalid URL: No path specified";
                 return;

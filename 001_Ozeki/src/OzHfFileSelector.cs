@@ -132,8 +132,9 @@ namespace Ozeki
             {
                 existingFileSize = new FileInfo(outputFile).Length;
             }
-            // Only selecting is checked: the option's full size is added to the current total.
-            if (!_options[index].Selected && (_avalaibleSpace - (_options[index].Manifest.Size + _selectedSpace)) < 0)
+            // Only selecting is checked: the option's size less its bytes on disk is added to the
+            // current total.
+            if (!_options[index].Selected && (_avalaibleSpace - (_options[index].Manifest.Size - existingFileSize + _selectedSpace)) < 0)
             {
                 renderLine(_currentSelection, "Not enough space remaining to select.");
                 return;
@@ -209,7 +210,7 @@ namespace Ozeki
         private void renderHead()
         {
             Console.SetCursorPosition(0, 0);
-            Console.WriteLine($"Page: {maxPage + 1}/{_currentPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
+            Console.WriteLine($"Page: {_currentPage + 1}/{maxPage + 1} Arrows: navigate between items; Space: select item; Enter: finish selection");
         }
 
         private void renderStats()
