@@ -60,35 +60,62 @@ public class EngineTests(HubFixture hub)
 
     /// <summary>
     /// The hub refuses connections from the moment the files start and, when it comes back, is
-    /// back two seconds later, before the check that follows the first 5 s wait.
+    /// back two seconds later, before the check that follows the first 5 s wait. Parallel calls
+    /// all reach their prompt before it drops, so they test the connection at the same time.
     /// </summary>
     [Theory]
-    [InlineData(true, "")]
-    [InlineData(false, "HFDownloader interrupted: Huggingface.co unreachable. Please check your internet connection.")]
-    public void HubDownWhenTheFilesStartIsWaitedForOnce(bool comesBack, string error)
+    [InlineData(1, true, "")]
+    [InlineData(2, true, "")]
+    [InlineData(1, false, "HFDownloader interrupted: Huggingface.co unreachable. Please check your internet connection.")]
+    public void HubDownWhenTheFilesStartIsWaitedForOnce(int calls, bool comesBack, string error)
     {
-        string output = HubFixture.NewFolder();
+        var outputs = Enumerable.Range(0, calls).Select(_ => HubFixture.NewFolder()).ToArray();
         var dropped = new ManualResetEventSlim();
-        var recorder = new Recorder { Accepting = () => { hub.Proxy.Drop(); dropped.Set(); } };
-        var run = Task.Run(() => OzHfDownloader.Download(new OzHfDownloadParams("org/repo", outputLocation: output, numberOfTries: 1), out string message, recorder) ? "" : message);
+        var prompts = new Barrier(calls, _ => { hub.Proxy.Drop(); dropped.Set(); });
+        var recorders = outputs.Select(_ => new Recorder { Accepting = () => prompts.SignalAndWait() }).ToArray();
+        var runs = outputs.Zip(recorders, (output, recorder) => Task.Run(() => OzHfDownloader.Download(new OzHfDownloadParams("org/repo", outputLocation: output, numberOfTries: 1), out string message, recorder) ? "" : message)).ToArray();
         Assert.True(dropped.Wait(10_000));
         if (comesBack)
         {
             Thread.Sleep(2000);
             hub.Proxy.Up();
         }
-        bool ended = run.Wait(15_000);
+        bool ended = Task.WaitAll(runs, 15_000);
         if (!comesBack)
         {
             hub.Proxy.Up();
         }
         Assert.True(ended);
-        Assert.Equal(error, run.Result);
-        Assert.Contains("Testing connection", recorder.Events);
+        Assert.All(runs, run => Assert.Equal(error, run.Result));
+        Assert.Contains(recorders, x => x.Events.Contains("Testing connection"));
         if (comesBack)
         {
-            hub.AssertWholeRepository(output);
+            Assert.All(outputs, hub.AssertWholeRepository);
         }
+    }
+
+    /// <summary>
+    /// The hub loses a file between the listing and its download, and answers 404 for it.
+    /// </summary>
+    [Fact]
+    public void FileTheHubRefusesEndsTheDownload()
+    {
+        var recorder = new Recorder { Accepting = () => File.Delete(hub.HubFile("org/gone/gone.txt")) };
+        var run = Task.Run(() => OzHfDownloader.Download(new OzHfDownloadParams("org/gone", outputLocation: HubFixture.NewFolder()), out string message, recorder) ? "" : message);
+        Assert.True(run.Wait(15_000));
+        Assert.Contains("404 (Not Found)", run.Result);
+    }
+
+    /// <summary>
+    /// A text file that begins with "version" is no LFS pointer: it is downloaded, then skipped.
+    /// </summary>
+    [Fact]
+    public void TextFileStartingWithVersionIsNoPointer()
+    {
+        string output = HubFixture.NewFolder();
+        var runs = Task.Run(() => download("org/notes", output).Events.Concat(download("org/notes", output).Events));
+        Assert.True(runs.Wait(15_000));
+        Assert.Contains("File already downloaded: version.yaml", runs.Result);
     }
 
     [Fact]

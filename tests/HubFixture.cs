@@ -8,7 +8,8 @@ namespace Ozeki.Tests;
 /// <summary>
 /// Makes a folder of repositories in a temp folder, serves it with the hub stand-in on a loopback
 /// port, and points HF_ENDPOINT at it: directly for the program's processes, through a proxy that
-/// a test can drop for this one. org/gated is gated by the token.
+/// a test can drop for this one. org/gated is gated by the token; org/gone/gone.txt is for one
+/// test to delete.
 /// </summary>
 public sealed class HubFixture : IDisposable
 {
@@ -20,6 +21,9 @@ public sealed class HubFixture : IDisposable
 
     public HubFixture()
     {
+        // The library call blocks pool threads on its requests; from a cold pool, a request made
+        // while the hub is dropped could start only after it is back.
+        ThreadPool.SetMinThreads(64, 64);
         write("org/repo/config.json", "{\"a\":1}"u8.ToArray());
         write("org/repo/empty.txt", []);
         write("org/repo/model.safetensors", RandomBytes(300_000, 1));
@@ -29,6 +33,8 @@ public sealed class HubFixture : IDisposable
         write("org/shard/other.txt", "x"u8.ToArray());
         write("org/huge/small.txt", "small"u8.ToArray());
         write("org/gated/model.safetensors", RandomBytes(100_000, 4));
+        write("org/gone/gone.txt", "gone"u8.ToArray());
+        write("org/notes/version.yaml", "version: 1\nname: notes\n"u8.ToArray());
         // Sparse: the hub reports 8 TB, more than any disk here has free, and nothing reads it.
         using (var huge = File.Create(Path.Combine(Root, "org/huge/huge.bin")))
         {

@@ -5,14 +5,14 @@ using System.Threading;
 namespace Ozeki
 {
     /// <summary>
-    /// The testing flag is static, so every tester instance shares the same "test running" state.
-    /// Each instance keeps its own result.
+    /// The testing flag and the result are static, so every tester instance shares the same "test
+    /// running" state, and a caller that waits on another instance's test gets its result.
     /// </summary>
     internal class OzHfConnectionTester
     {
         private static readonly object _instanceLock = new object();
         private static bool _testingInProgress = false;
-        private bool _testSuccessful = false;
+        private static bool _testSuccessful = false;
         private int _maxRetry;
         private IOzHfProgressReport _report;
         public OzHfConnectionTester(int maxRetry, IOzHfProgressReport report)

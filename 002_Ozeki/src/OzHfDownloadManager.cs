@@ -88,7 +88,7 @@ namespace Ozeki
         /// <summary>
         /// Compares the SHA-256 of the local file with the oid from the pointer file at
         /// checksumpath. Returns NO_CHECKSUM when that request is not 200 or the body does not
-        /// start with "version", so files without a pointer count as valid.
+        /// start with the LFS pointer's version line, so files without a pointer count as valid.
         /// </summary>
         private OzHfChecksumState ValidateFileChecksum(OzHfDownloadManifest manifest, string checksumpath)
         {
@@ -103,7 +103,7 @@ namespace Ozeki
                     return OzHfChecksumState.NO_CHECKSUM;
                 }
                 string stringResponse = response.Content.ReadAsStringAsync().Result;
-                if (!stringResponse.StartsWith("version"))
+                if (!stringResponse.StartsWith("version https://git-lfs.github.com/spec/"))
                 {
                     return OzHfChecksumState.NO_CHECKSUM;
                 }
@@ -147,8 +147,8 @@ namespace Ozeki
 
         /// <summary>
         /// Loops until CheckDownload reports OK. A network error that persists through all retries
-        /// ends the loop, because TestConnection throws, and that exception is rethrown to
-        /// Parallel.ForEach.
+        /// ends the loop, because TestConnection throws, and so does a file request that the hub
+        /// refuses. That exception is rethrown to Parallel.ForEach.
         /// </summary>
         private void HandleDownload(OzHfDownloadManifest manifest)
         {
@@ -160,7 +160,18 @@ namespace Ozeki
                 {
                     File.Delete(manifest.OutputPath);
                 }
-                OzHfDownloadStatus status = CheckDownload(manifest);
+                OzHfDownloadStatus status;
+                try
+                {
+                    status = CheckDownload(manifest);
+                }
+                catch (Exception ex)
+                {
+                    // A check that fails here is handled as in the loop below, so the file is
+                    // downloaded again instead of ending the whole run.
+                    _progressManager.HandleEvent(OzHfDownloadEvent.Error("Error while checking " + manifest.FileName + ": " + ex.Message));
+                    status = OzHfDownloadStatus.FAILED;
+                }
                 if (status == OzHfDownloadStatus.OK && !_force)
                 {
                     _progressManager.HandleEvent(OzHfDownloadEvent.Success("File already downloaded: " + manifest.FileName));
@@ -194,6 +205,12 @@ namespace Ozeki
                         {
                             _progressManager.HandleEvent(OzHfDownloadEvent.Error("Network error while downloading: " + manifest.FileName));
                             _connectionTester.TestConnection();
+                        }
+                        else if (ex is HttpRequestException { StatusCode: not null })
+                        {
+                            // The hub answered and refused the file, so asking again would get the
+                            // same answer: the error ends the download.
+                            throw;
                         }
                         else
                         {
@@ -314,7 +331,7 @@ namespace Ozeki
             {
                 string resString = response.Content.ReadAsStringAsync().Result;
                 Console.WriteLine(response.StatusCode);
-                return;
+                response.EnsureSuccessStatusCode();
             }
             using (var contentStream = response.Content.ReadAsStreamAsync().Result)
             {

@@ -28,13 +28,12 @@ namespace Ozeki
             {
                 return string.Format("{0:n" + decimalPlaces.ToString() + "} bytes", 0);
             }
-            // Bytes are multiplied by 8 to get bits. The magnitude uses powers of 1000, but the
-            // divisor uses 1024 (1 << 10·mag). For example, 1,000,000 b gives mag 2 and about 0.95
-            // "Mb/s".
+            // Bytes are multiplied by 8 to get bits. The magnitude and the divisor use powers of
+            // 1000. For example, 8,000,000 b gives mag 2 and 8 "Mb/s".
             value = value * 8;
             var mag = (int)Math.Log(value, 1000);
             if (mag < 0) { mag = 0; }
-            var adjustedSize = (decimal)value / (1L << (mag * 10));
+            var adjustedSize = (decimal)value / (decimal)Math.Pow(1000, mag);
             var SizeSuffixes = new[] { "b/s", "Kb/s", "Mb/s", "Gb/s", "Tb/s", "Pb/s", "Eb/s", "Zb/s", "Yb/s" };
             return string.Format("{0:n" + decimalPlaces.ToString() + "} {1}", adjustedSize, SizeSuffixes[mag]);
         }

@@ -53,9 +53,10 @@ namespace Ozeki
         public OzHfIOPerformanceEstimator(long size, long start = 0)
         {
             // start counts bytes that were already present, so the progress percentage includes
-            // them.
+            // them, and the first speed sample does not.
             _totalSize = size;
             _currentBytes = start;
+            _lastUpdateBytes = start;
             DateTime.UtcNow.ToUniversalTime();
             _startTime = DateTime.UtcNow;
             _etaStartTime = DateTime.UtcNow;
