@@ -49,7 +49,7 @@ internal class DownloadUI : IOzHfProgressReport
     /// </summary>
     public void Render()
     {
-        bool experimental = false;
+        bool redrawEvents = false;
         
         var width = Console.WindowWidth;
         var height = Console.WindowHeight;
@@ -66,7 +66,7 @@ internal class DownloadUI : IOzHfProgressReport
             if (_numberOfThreads != progressBars.Count)
             {
                 _numberOfThreads = progressBars.Count;
-                experimental = true;
+                redrawEvents = true;
             }
             
             Console.SetCursorPosition(0, 0);
@@ -102,7 +102,7 @@ internal class DownloadUI : IOzHfProgressReport
                 return;
             }
 
-            if (_lastEvent == _events.Last() && !experimental)
+            if (_lastEvent == _events.Last() && !redrawEvents)
             {
                 return;
             }

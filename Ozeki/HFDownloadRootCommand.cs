@@ -52,7 +52,7 @@ internal class HFDownloadRootCommand : RootCommand
     /// The value is a string so that unit suffixes can be given. It is checked in validate and
     /// converted again in parseArguments.
     /// </summary>
-    readonly Option<string> optDownloadSpeedInBits = new("-s");
+    readonly Option<string> optDownloadSpeed = new("-s");
     readonly Option<int> optNumberOfRetries = new("-r", () => 20);
     
     /// <summary>
@@ -75,7 +75,7 @@ internal class HFDownloadRootCommand : RootCommand
         Add(optAccessToken);
         Add(optThreadNumber);
         Add(optOutputLocation);
-        Add(optDownloadSpeedInBits);
+        Add(optDownloadSpeed);
         Add(optNumberOfRetries);
         
         this.SetHandler(parseArguments);
@@ -122,7 +122,7 @@ internal class HFDownloadRootCommand : RootCommand
         string? url = symbolResult.GetValueForArgument<string?>(argUrl);
         string outputPath = symbolResult.GetValueForOption<string>(optOutputLocation);
         int threadNumber = symbolResult.GetValueForOption<int>(optThreadNumber);
-        string? downloadSpeedInString = symbolResult.GetValueForOption<string?>(optDownloadSpeedInBits);
+        string? downloadSpeedInString = symbolResult.GetValueForOption<string?>(optDownloadSpeed);
         int numberOfRetries = symbolResult.GetValueForOption<int>(optNumberOfRetries);
 
         // The bare form is tried first, so repository paths like "/org/repo" resolve against the
@@ -214,7 +214,7 @@ internal class HFDownloadRootCommand : RootCommand
         bool force = context.ParseResult.GetValueForOption<bool>(optForce);
         string? accessToken = context.ParseResult.GetValueForOption<string?>(optAccessToken);
         int threadNumber = context.ParseResult.GetValueForOption<int>(optThreadNumber);
-        string? downloadSpeedInString = context.ParseResult.GetValueForOption<string?>(optDownloadSpeedInBits);
+        string? downloadSpeedInString = context.ParseResult.GetValueForOption<string?>(optDownloadSpeed);
         int numberOfRetries = context.ParseResult.GetValueForOption<int>(optNumberOfRetries);
 
         if (url == null)

@@ -22,7 +22,7 @@ namespace Ozeki
         IEnumerable<OzHfDownloadManifest> _manifests;
         private string? _accessKey;
 
-        private IOzHfProgressReport _progressManager;
+        private IOzHfProgressReport _progressReport;
         private bool _force;
         private int _numberOfThreads;
         private int _numberOfRetries;
@@ -34,12 +34,12 @@ namespace Ozeki
             _manifests = manifests;
             _accessKey = downloadParams.AccessToken;
             _force = downloadParams.ForceDownload;
-            _progressManager = progressReport;
+            _progressReport = progressReport;
             _numberOfThreads = downloadParams.ThreadNumber;
             _numberOfRetries = downloadParams.NumberOfRetries;
             // The tester is shared by every parallel download, so a connection outage leads to one
             // retry loop, not one loop per file.
-            _connectionTester = new OzHfConnectionTester(_numberOfRetries, _progressManager);
+            _connectionTester = new OzHfConnectionTester(_numberOfRetries, _progressReport);
             // With no speed limit, _throttleShare stays null, and every Register and Leave call
             // below is skipped through "?.".
             if (downloadParams.MaxDownloadSpeedInBits.HasValue)
@@ -55,7 +55,7 @@ namespace Ozeki
             var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = _numberOfThreads };
             foreach (OzHfDownloadManifest manifest in _manifests)
             {
-                _progressManager.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Wait, null));
+                _progressReport.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Wait, null));
             }
             try
             {
@@ -117,7 +117,7 @@ namespace Ozeki
                     progressStream.UpdateProgress += (a, x) =>
                     {
                         OzHfIOPerformanceEstimation etaEstimation = estimator.CalculateEstimation(x.BytesRead);
-                        _progressManager.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Validate, etaEstimation));
+                        _progressReport.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Validate, etaEstimation));
                         return;
                     };
 
@@ -169,13 +169,13 @@ namespace Ozeki
                 {
                     // A check that fails here is handled as in the loop below, so the file is
                     // downloaded again instead of ending the whole run.
-                    _progressManager.HandleEvent(OzHfDownloadEvent.Error("Error while checking " + manifest.FileName + ": " + ex.Message));
+                    _progressReport.HandleEvent(OzHfDownloadEvent.Error("Error while checking " + manifest.FileName + ": " + ex.Message));
                     status = OzHfDownloadStatus.FAILED;
                 }
                 if (status == OzHfDownloadStatus.OK && !_force)
                 {
-                    _progressManager.HandleEvent(OzHfDownloadEvent.Success("File already downloaded: " + manifest.FileName));
-                    _progressManager.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.OK, new OzHfIOPerformanceEstimation(100, 0, TimeSpan.Zero)));
+                    _progressReport.HandleEvent(OzHfDownloadEvent.Success("File already downloaded: " + manifest.FileName));
+                    _progressReport.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.OK, new OzHfIOPerformanceEstimation(100, 0, TimeSpan.Zero)));
                     return;
                 }
 
@@ -192,7 +192,7 @@ namespace Ozeki
                         }
                         else if (status == OzHfDownloadStatus.PARTIAL)
                         {
-                            _progressManager.HandleEvent(OzHfDownloadEvent.Info("Resuming download: " + manifest.FileName));
+                            _progressReport.HandleEvent(OzHfDownloadEvent.Info("Resuming download: " + manifest.FileName));
                             Download(manifest, true);
                         }
                     }
@@ -203,7 +203,7 @@ namespace Ozeki
                         _throttleShare?.Leave(manifest.FileName);
                         if (!OzHfNetworkOperation.IsHuggingFaceReachable())
                         {
-                            _progressManager.HandleEvent(OzHfDownloadEvent.Error("Network error while downloading: " + manifest.FileName));
+                            _progressReport.HandleEvent(OzHfDownloadEvent.Error("Network error while downloading: " + manifest.FileName));
                             _connectionTester.TestConnection();
                         }
                         else if (ex is HttpRequestException { StatusCode: not null })
@@ -214,7 +214,7 @@ namespace Ozeki
                         }
                         else
                         {
-                            _progressManager.HandleEvent(OzHfDownloadEvent.Error("Error while downloading  " + manifest.FileName + ": " + ex.Message));
+                            _progressReport.HandleEvent(OzHfDownloadEvent.Error("Error while downloading  " + manifest.FileName + ": " + ex.Message));
                         }
                     }
                     try
@@ -225,13 +225,13 @@ namespace Ozeki
                         status = CheckDownload(manifest);
                         if (status == OzHfDownloadStatus.FAILED)
                         {
-                            _progressManager.HandleEvent(OzHfDownloadEvent.Error("Download failed, restarting: " + manifest.FileName));
+                            _progressReport.HandleEvent(OzHfDownloadEvent.Error("Download failed, restarting: " + manifest.FileName));
                             File.Delete(manifest.OutputPath);
                         }
                     }
                     catch (Exception ex)
                     {
-                        _progressManager.HandleEvent(OzHfDownloadEvent.Error("Error while checking " + manifest.FileName + ": " + ex.Message));
+                        _progressReport.HandleEvent(OzHfDownloadEvent.Error("Error while checking " + manifest.FileName + ": " + ex.Message));
                         // If the check itself fails, the status is forced to FAILED, so the next
                         // pass downloads the file from the start.
                         status = OzHfDownloadStatus.FAILED;
@@ -240,13 +240,13 @@ namespace Ozeki
             }
             catch (Exception ex)
             {
-                _progressManager.HandleEvent(OzHfDownloadEvent.Error(ex.Message));
+                _progressReport.HandleEvent(OzHfDownloadEvent.Error(ex.Message));
                 _throttleShare?.Leave(manifest.FileName);
                 throw;
             }
 
-            _progressManager.HandleEvent(OzHfDownloadEvent.Success(manifest.FileName + " finished."));
-            _progressManager.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.OK, null));
+            _progressReport.HandleEvent(OzHfDownloadEvent.Success(manifest.FileName + " finished."));
+            _progressReport.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.OK, null));
             _throttleShare?.Leave(manifest.FileName);
         }
 
@@ -321,7 +321,7 @@ namespace Ozeki
             }
             catch (Exception ex)
             {
-                _progressManager.HandleEvent(OzHfDownloadEvent.Error(ex.Message));
+                _progressReport.HandleEvent(OzHfDownloadEvent.Error(ex.Message));
                 // Request errors are rethrown, so HandleDownload's catch tests the connection
                 // before the caller's CheckDownload decides whether to retry.
                 throw;
@@ -339,9 +339,9 @@ namespace Ozeki
                 using var throttleStream = new OzHfThrottledStream(contentStream);
                 // The share calls this callback to change this stream's limit whenever its split
                 // of the total bandwidth changes.
-                _throttleShare?.Register((long maxBitsPerSec) =>
+                _throttleShare?.Register((long maxBytesPerSec) =>
                 {
-                    throttleStream.MaxBitsPerSecond = maxBitsPerSec;
+                    throttleStream.MaxBytesPerSecond = maxBytesPerSec;
                 }, manifest.FileName);
                 byte[] buffer = new byte[32768];
                 FileMode fileMode = partial ? System.IO.FileMode.Append : System.IO.FileMode.Create;
@@ -370,7 +370,7 @@ namespace Ozeki
                                 OzHfIOPerformanceEstimation etaEstimation = estimator.CalculateEstimation(bytesRead);
                                 outputFileStream.Write(buffer, 0, bytesRead);
                                 OzHfDownloadProgress progress = new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Download, etaEstimation);
-                                _progressManager.HandleProgress(progress);
+                                _progressReport.HandleProgress(progress);
                                 success = true;
                             }
                             while (bytesRead > 0);

@@ -17,7 +17,7 @@ public class OzHfDownloadParams(
     string outputLocation = @"C:\AIModels",
     // Number of tries for each chunk in a download Thread. This parameter is optional.
     int numberOfTries = 20,
-    // The maximum of download speed (in Mbits/s). This parameter is optional.
+    // The maximum of download speed (in bytes/s). This parameter is optional.
     long? maxDownloadSpeedInBits = null)
 {
     public string DownloadUrl { get; init; } = downloadUrl;
@@ -27,7 +27,7 @@ public class OzHfDownloadParams(
     public string OutputLocation { get; init; } = outputLocation;
     public int NumberOfRetries { get; init; } = numberOfTries;
     /// <summary>
-    /// Despite the name, the parameter comment gives the unit as Mbits/s; null means no limit.
+    /// Despite the name, the unit is bytes per second, as -s gives it; null means no limit.
     /// </summary>
     public long? MaxDownloadSpeedInBits { get; init; } = maxDownloadSpeedInBits;
 

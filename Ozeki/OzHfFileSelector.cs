@@ -219,20 +219,20 @@ namespace Ozeki
             Console.SetCursorPosition(0, 1);
 
             var selected = options.Count();
-            var dl = options.Sum(x => x.Manifest.Size);
-            var cc = $"Files selected: {selected} Total download size: {OzHfDownloadDetails.FileSizeToString(dl)}";
-            Console.Write(cc);
+            var downloadSize = options.Sum(x => x.Manifest.Size);
+            var line = $"Files selected: {selected} Total download size: {OzHfDownloadDetails.FileSizeToString(downloadSize)}";
+            Console.Write(line);
             // Pads to the window width so leftovers from a longer earlier line are overwritten.
-            for (int i = cc.Length - 1; i < Console.WindowWidth - 1; i++)
+            for (int i = line.Length - 1; i < Console.WindowWidth - 1; i++)
             {
                 Console.Write(" ");
             }
 
             Console.WriteLine();
 
-            cc = "Space remaining after download: " + OzHfDownloadDetails.FileSizeToString(_avalaibleSpace - _selectedSpace);
-            Console.Write(cc);
-            for (int i = cc.Length - 1; i < Console.WindowWidth - 1; i++)
+            line = "Space remaining after download: " + OzHfDownloadDetails.FileSizeToString(_avalaibleSpace - _selectedSpace);
+            Console.Write(line);
+            for (int i = line.Length - 1; i < Console.WindowWidth - 1; i++)
             {
                 Console.Write(" ");
             }

@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace Ozeki;
 
 /// <summary>
-/// A read-through stream that holds its read rate to MaxBitsPerSecond. Despite the name the value
-/// is in bytes per second, as -s gives it; 0 means no limit.
+/// A read-through stream that holds its read rate to MaxBytesPerSecond, as -s gives it; 0 means no
+/// limit.
 /// </summary>
 internal class OzHfThrottledStream : OzHfReadThroughStream
 {
@@ -12,7 +12,7 @@ internal class OzHfThrottledStream : OzHfReadThroughStream
     private long _windowBytes;
     private long _windowLimit;
 
-    public long MaxBitsPerSecond { get; set; }
+    public long MaxBytesPerSecond { get; set; }
 
     public OzHfThrottledStream(Stream stream) : base(stream)
     {
@@ -20,7 +20,7 @@ internal class OzHfThrottledStream : OzHfReadThroughStream
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-        long limit = MaxBitsPerSecond;
+        long limit = MaxBytesPerSecond;
         if (limit <= 0)
         {
             return _stream.Read(buffer, offset, count);

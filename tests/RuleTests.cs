@@ -61,7 +61,7 @@ public class RuleTests
     [Fact]
     public void ThrottledStreamHoldsItsRate()
     {
-        using var stream = new OzHfThrottledStream(new MemoryStream(new byte[30_000])) { MaxBitsPerSecond = 20_000 };
+        using var stream = new OzHfThrottledStream(new MemoryStream(new byte[30_000])) { MaxBytesPerSecond = 20_000 };
         var watch = System.Diagnostics.Stopwatch.StartNew();
         stream.CopyTo(Stream.Null);
         Assert.InRange(watch.Elapsed.TotalSeconds, 1.4, 3);
