@@ -108,18 +108,18 @@ class FileSelector
         {
             // ReadKey is called only when a key is waiting, otherwise the value is 0 and no case
             // matches, so this loop polls without blocking.
-            switch ((int?)(Console.KeyAvailable? Console.ReadKey(true).Key : (ConsoleKey?)0))
+            switch (Console.KeyAvailable? Console.ReadKey(true).Key : 0)
             {
-                case (int)ConsoleKey.Enter:
+                case ConsoleKey.Enter:
                     // The returned names are the file names, because Text was set from FileName.
                     return _options.Where(x => x.Selected).Select(x => x.Text);
-                case (int)ConsoleKey.Spacebar:
+                case ConsoleKey.Spacebar:
                     select();
                     break;
-                case (int)ConsoleKey.DownArrow:
+                case ConsoleKey.DownArrow:
                     down();
                     break;
-                case (int)ConsoleKey.UpArrow:
+                case ConsoleKey.UpArrow:
                     up();
                     break;
             }

@@ -159,7 +159,7 @@ internal class HFDownloadRootCommand : RootCommand
 
         if (downloadSpeedInString != null)
         {
-            if (!parseDownloadSpeed(downloadSpeedInString, out long speedInBytes))
+            if (!parseDownloadSpeed(downloadSpeedInString, out _))
             {
                 symbolResult.ErrorMessage =
                     $"Invalid Download Speed: Specified Download Speed can't be parsed";
@@ -189,11 +189,11 @@ internal class HFDownloadRootCommand : RootCommand
         {
             Directory.CreateDirectory(outputPath);
         }
-        catch (ArgumentException e)
+        catch (ArgumentException)
         {
             symbolResult.ErrorMessage = "Invalid Output Path: Specified path not valid: " + outputPath;
         }
-        catch (UnauthorizedAccessException e)
+        catch (UnauthorizedAccessException)
         {
             symbolResult.ErrorMessage = $"Invalid Output Path: No permission to access {outputPath}";
         }
@@ -274,8 +274,7 @@ internal class HFDownloadRootCommand : RootCommand
         {
             if (downloadSpeed.EndsWith(suffixes[i]))
             {
-                var number = downloadSpeed;
-                if (long.TryParse(number.Substring(0, number.Length-suffixes[i].Length), out speed))
+                if (long.TryParse(downloadSpeed.Substring(0, downloadSpeed.Length-suffixes[i].Length), out speed))
                 {
                     speedInBytes = speed * (long)Math.Pow(1000, i / 2);
                     return true;

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Ozeki;
 
 namespace Ozeki
 {
@@ -44,7 +43,7 @@ namespace Ozeki
             // below is skipped through "?.".
             if (downloadParams.MaxDownloadSpeedInBits.HasValue)
             {
-                _throttleShare = new OzHfThrottleShare((long)downloadParams.MaxDownloadSpeedInBits.Value);
+                _throttleShare = new OzHfThrottleShare(downloadParams.MaxDownloadSpeedInBits.Value);
             }
         }
 
@@ -118,7 +117,6 @@ namespace Ozeki
                     {
                         OzHfIOPerformanceEstimation etaEstimation = estimator.CalculateEstimation(x.BytesRead);
                         _progressReport.HandleProgress(new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Validate, etaEstimation));
-                        return;
                     };
 
 
@@ -299,7 +297,6 @@ namespace Ozeki
             HttpClient httpClient = OzHfHTTPClient.Get();
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
 
-            request.RequestUri = new Uri(downloadUrl);
             if (_accessKey != null)
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessKey);
@@ -307,14 +304,12 @@ namespace Ozeki
             long fileStart = 0;
             if (partial)
             {
-                FileInfo fileInfo = new FileInfo(outputPath);
-                Int64 fileLength = fileInfo.Length;
-                fileStart = fileLength;
+                fileStart = new FileInfo(outputPath).Length;
                 // Open-ended range "bytes=N-", where N is the byte count already on disk.
-                request.Headers.Range = new RangeHeaderValue(fileLength, null);
+                request.Headers.Range = new RangeHeaderValue(fileStart, null);
 
             }
-            HttpResponseMessage response = new HttpResponseMessage();
+            HttpResponseMessage response;
             try
             {
                 response = httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
@@ -366,7 +361,7 @@ namespace Ozeki
                                 // The stopwatch is reset before each read, so it measures the time
                                 // spent in a single read call, not the whole download.
                                 sw.Restart();
-                                bytesRead = throttleStream.Read(buffer, 0, 32768);
+                                bytesRead = throttleStream.Read(buffer, 0, buffer.Length);
                                 OzHfIOPerformanceEstimation etaEstimation = estimator.CalculateEstimation(bytesRead);
                                 outputFileStream.Write(buffer, 0, bytesRead);
                                 OzHfDownloadProgress progress = new OzHfDownloadProgress(manifest.FileName, OzHfDownloadProgressStatus.Download, etaEstimation);
@@ -387,7 +382,6 @@ namespace Ozeki
                     while (downloadThread.IsAlive)
                     {
                         Thread.Sleep(100);
-                        // Add timeout
                         if (sw.ElapsedMilliseconds > 10000)
                         {
                             downloadThread.Interrupt();

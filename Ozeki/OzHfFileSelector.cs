@@ -11,8 +11,7 @@ namespace Ozeki
             string outputFolder = "";
             foreach (var manifest in manifests)
             {
-                var tempOption = new Option(manifest.FileName) { Manifest = manifest };
-                _options.Add(tempOption);
+                _options.Add(new Option(manifest.FileName) { Manifest = manifest });
                 outputFolder = manifest.OutputPath;
             }
 
@@ -45,8 +44,7 @@ namespace Ozeki
 
             public override string ToString()
             {
-                var str = $"[{(Selected ? '*' : ' ')}] {Text} {OzHfDownloadDetails.FileSizeToString(Manifest.Size)}";
-                return str;
+                return $"[{(Selected ? '*' : ' ')}] {Text} {OzHfDownloadDetails.FileSizeToString(Manifest.Size)}";
             }
         }
         private List<Option> _options = new();
@@ -101,7 +99,7 @@ namespace Ozeki
             {
                 // When no key is waiting, a key that no case handles is used, so the loop keeps
                 // polling without blocking.
-                var key = (ConsoleKey)(Console.KeyAvailable ? (int)Console.ReadKey(true).Key : 36);
+                var key = Console.KeyAvailable ? Console.ReadKey(true).Key : ConsoleKey.Home;
 
                 switch (key)
                 {

@@ -1,4 +1,3 @@
-using Ozeki;
 using System;
 using System.Net.Http;
 

@@ -33,7 +33,7 @@ namespace Ozeki
             value = value * 8;
             var mag = (int)Math.Log(value, 1000);
             if (mag < 0) { mag = 0; }
-            var adjustedSize = (decimal)value / (decimal)Math.Pow(1000, mag);
+            var adjustedSize = value / (decimal)Math.Pow(1000, mag);
             var SizeSuffixes = new[] { "b/s", "Kb/s", "Mb/s", "Gb/s", "Tb/s", "Pb/s", "Eb/s", "Zb/s", "Yb/s" };
             return string.Format("{0:n" + decimalPlaces.ToString() + "} {1}", adjustedSize, SizeSuffixes[mag]);
         }

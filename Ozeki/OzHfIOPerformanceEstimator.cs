@@ -57,7 +57,6 @@ namespace Ozeki
             _totalSize = size;
             _currentBytes = start;
             _lastUpdateBytes = start;
-            DateTime.UtcNow.ToUniversalTime();
             _startTime = DateTime.UtcNow;
             _etaStartTime = DateTime.UtcNow;
         }

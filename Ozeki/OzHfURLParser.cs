@@ -63,12 +63,12 @@ namespace Ozeki
                     _filepath = String.Join("/", urlSegments[4..]);
                     _repo = false;
                 }
-                else if (urlSegments.Length > 2 && !hasProtocol) // // The segments are in the expected format without hf prefix ex.: bert-base-uncased/resolve/main/model.safetensors
+                else if (urlSegments.Length > 2 && !hasProtocol) // The segments are in the expected format without hf prefix ex.: bert-base-uncased/resolve/main/model.safetensors
                 {
                     _filepath = String.Join("/", urlSegments[2..]);
                     _repo = false;
                 }
-                else // Who knows what was happening here...
+                else // Any other form is invalid
                 {
                     return;
                 }
